@@ -1,4 +1,5 @@
 using System;
+using HSUtils;
 using System.Runtime.InteropServices;
 
 namespace CMSPlatformMethods

@@ -1456,7 +1456,7 @@ namespace CMSPlatformMethods
             try
             {
                 // ** Sanity checks **;
-                if (mode > PlatformEnrollmentMode.AGILE)
+                if (mode > PlatformEnrollmentMode.APPLET_MAX)
                 {
                     // Throw the exception.
                     throw new HSUtils.CommonException(CMSPlatformRes.ENROLLMODEINVALID, HSUtils.CommonReturnCode.HS_PARAMETERINVALID);

@@ -1262,7 +1262,7 @@ namespace CMSPlatformMethods
                 if (callResult != HSUtils.CommonReturnCode.HS_SUCCESS)
                 {
                     // Throw the exception.
-                    throw new HSUtils.CommonException(CMSPlatformRes.ONCPPGETVERSIONFAILED, callResult);
+                    throw new HSUtils.CommonException(CMSPlatformRes.ONCPPSETATRMIDDLEWAREDETECTIONFAILED, callResult);
                 }
 
                 // Notify subscribers.
@@ -1322,7 +1322,7 @@ namespace CMSPlatformMethods
                 if (callResult != HSUtils.CommonReturnCode.HS_SUCCESS)
                 {
                     // Throw the exception.
-                    throw new HSUtils.CommonException(CMSPlatformRes.ONCPPGETVERSIONFAILED, callResult);
+                    throw new HSUtils.CommonException(CMSPlatformRes.ONCPPSETATRMIDDLEWAREDETECTIONFAILED, callResult);
                 }
 
                 // Notify subscribers.

@@ -78,8 +78,6 @@ namespace HSUtils
         /// </summary>
         public static CommonReturnCode freeLibrary(IntPtr handle)
         {
-            if (handle == IntPtr.Zero)
-                return CommonReturnCode.HS_DLLNOTLOADED;
             NativeLibrary.Free(handle);
             return CommonReturnCode.HS_SUCCESS;
         }
@@ -90,8 +88,6 @@ namespace HSUtils
         public static CommonReturnCode mapDLLFuncPtrToDelegate<T>(IntPtr handle, String exportName, ref T outDelegate) where T : Delegate
         {
             IntPtr address;
-            if (handle == IntPtr.Zero || String.IsNullOrEmpty(exportName))
-                return CommonReturnCode.HS_INVALIDPARAMETER;
             if (!NativeLibrary.TryGetExport(handle, exportName, out address))
                 return CommonReturnCode.HS_FAILURE;
             outDelegate = Marshal.GetDelegateForFunctionPointer<T>(address);

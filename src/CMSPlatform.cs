@@ -87,6 +87,9 @@ namespace CMSPlatformMethods
                         // returning a code.
                         if (callResult != HSUtils.CommonReturnCode.HS_SUCCESS)
                         {
+                            // Drop the unloaded instance, so the next call loads again.
+                            _platformInstance = null;
+
                             // Throw the exception.
                             throw new HSUtils.CommonException(CMSPlatformRes.PLTINITFAILED, callResult);
                         }

@@ -59,6 +59,28 @@ namespace CMSPlatformMethods.Tests
         }
 
         [Fact]
+        public void GetInstanceThrowsOnEveryCallWhileTheLibraryIsMissingThenLoadsIt()
+        {
+            CMSPlatform.DestroyInstance();
+            String library = Path.Combine(AppContext.BaseDirectory, "Platform64.dll");
+            File.Move(library, library + ".away");
+            try
+            {
+                for (Int32 call = 0; call < 2; call++)
+                {
+                    CommonException thrown = Assert.Throws<CommonException>(() => CMSPlatform.GetInstance);
+                    Assert.Equal(CommonReturnCode.HS_LOADLIBRARYFAILED, thrown.returnCode);
+                }
+            }
+            finally
+            {
+                File.Move(library + ".away", library);
+            }
+
+            Assert.Equal("Platform64.dll", CMSPlatform.GetInstance.ActiveLibrary);
+        }
+
+        [Fact]
         public void GetFileVersionReadsTheVersionResource()
         {
             String path = typeof(JsonConvert).Assembly.Location;

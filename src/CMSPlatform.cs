@@ -1560,66 +1560,67 @@ namespace CMSPlatformMethods
         {
             HSUtils.CommonReturnCode callResult = HSUtils.CommonReturnCode.HS_SUCCESS;
 
-            // This method takes no lock, unlike the other native wrappers, so the handle and
-            // delegate checks below are not serialised with LoadLibrary or UnloadLibrary.
-            try
+            lock (_guard)
             {
-                // ** Sanity checks **;
-                if (String.IsNullOrEmpty(mode))
+                try
                 {
-                    // Throw the exception.
-                    throw new HSUtils.CommonException(CMSPlatformRes.ENROLLMODEINVALID, callResult);
-                }
-
-                // Sanity check.
-                if ((_hModule == IntPtr.Zero) || (_libraryLoaded == false))
-                {
-                    // Throw the exception.
-                    throw new HSUtils.CommonException(
-                        CMSPlatformRes.CMSDLLNOTINITIALIZED, HSUtils.CommonReturnCode.HS_EMBEDDEDDLLNOTINITIALIZED);
-                }
-
-                // Sanity check.
-                if (_SwitchEnrollmentModeDelegate == null)
-                {
-                    // Throw the exception.
-                    throw new HSUtils.CommonException(
-                        String.Format(CMSPlatformRes.DELEGATETOCPPFUNCINVALID,
-                            CMSPlatformRes.DLLEXPORT_SWITCHENROLLMENTMODE),
-                        HSUtils.CommonReturnCode.HS_INVALIDPARAMETER);
-                }
-
-                callResult = 
-                    (HSUtils.CommonReturnCode)_SwitchEnrollmentModeDelegate(mode, logFilePath);
-                if (callResult != HSUtils.CommonReturnCode.HS_SUCCESS)
-                {
-                    // Throw the exception.
-                    throw new HSUtils.CommonException(
-                        String.Format(CMSPlatformRes.DLLMETHODFAILED, CMSPlatformRes.DLLEXPORT_SWITCHENROLLMENTMODE),
-                        callResult);
-                }
-            }
-            catch (Exception e)
-            {
-                String strMessage = String.Empty;
-
-                if (e.GetType() == typeof(HSUtils.CommonException))
-                {
-                    callResult = (e as HSUtils.CommonException).returnCode;
-                    strMessage = "Common Exception occurred: " + e.Message;
-                }
-                else
-                {
-                    if (callResult == HSUtils.CommonReturnCode.HS_SUCCESS)
+                    // ** Sanity checks **;
+                    if (String.IsNullOrEmpty(mode))
                     {
-                        callResult = HSUtils.CommonReturnCode.HS_FAILURE;
+                        // Throw the exception.
+                        throw new HSUtils.CommonException(CMSPlatformRes.ENROLLMODEINVALID, callResult);
                     }
-                    strMessage = "Exception occurred: " + e.Message + ".";
-                }
 
-                // logger
-                NLog.Logger dllLogger = NLog.LogManager.GetCurrentClassLogger();
-                dllLogger?.Error(strMessage);
+                    // Sanity check.
+                    if ((_hModule == IntPtr.Zero) || (_libraryLoaded == false))
+                    {
+                        // Throw the exception.
+                        throw new HSUtils.CommonException(
+                            CMSPlatformRes.CMSDLLNOTINITIALIZED, HSUtils.CommonReturnCode.HS_EMBEDDEDDLLNOTINITIALIZED);
+                    }
+
+                    // Sanity check.
+                    if (_SwitchEnrollmentModeDelegate == null)
+                    {
+                        // Throw the exception.
+                        throw new HSUtils.CommonException(
+                            String.Format(CMSPlatformRes.DELEGATETOCPPFUNCINVALID,
+                                CMSPlatformRes.DLLEXPORT_SWITCHENROLLMENTMODE),
+                            HSUtils.CommonReturnCode.HS_INVALIDPARAMETER);
+                    }
+
+                    callResult = 
+                        (HSUtils.CommonReturnCode)_SwitchEnrollmentModeDelegate(mode, logFilePath);
+                    if (callResult != HSUtils.CommonReturnCode.HS_SUCCESS)
+                    {
+                        // Throw the exception.
+                        throw new HSUtils.CommonException(
+                            String.Format(CMSPlatformRes.DLLMETHODFAILED, CMSPlatformRes.DLLEXPORT_SWITCHENROLLMENTMODE),
+                            callResult);
+                    }
+                }
+                catch (Exception e)
+                {
+                    String strMessage = String.Empty;
+
+                    if (e.GetType() == typeof(HSUtils.CommonException))
+                    {
+                        callResult = (e as HSUtils.CommonException).returnCode;
+                        strMessage = "Common Exception occurred: " + e.Message;
+                    }
+                    else
+                    {
+                        if (callResult == HSUtils.CommonReturnCode.HS_SUCCESS)
+                        {
+                            callResult = HSUtils.CommonReturnCode.HS_FAILURE;
+                        }
+                        strMessage = "Exception occurred: " + e.Message + ".";
+                    }
+
+                    // logger
+                    NLog.Logger dllLogger = NLog.LogManager.GetCurrentClassLogger();
+                    dllLogger?.Error(strMessage);
+                }
             }
 
             return callResult;

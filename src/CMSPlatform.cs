@@ -815,7 +815,7 @@ namespace CMSPlatformMethods
                     case HSUtils.CommonReturnCode.HS_PINCANCELLED:
                         // A parse exception here is caught below and reported as HS_FAILURE, with
                         // a null result.
-                        otmw = (OTMWDetection)Newtonsoft.Json.JsonConvert.DeserializeObject<OTMWDetection>(JSON);
+                        otmw = Newtonsoft.Json.JsonConvert.DeserializeObject<OTMWDetection>(JSON);
                         break;
                     default:
                         // Throw the exception.
